@@ -4,6 +4,21 @@ using System.Collections.Generic;
 namespace MinePortal
 {
     /// <summary>
+    /// The outcome of one <see cref="BossPhases.Step"/>: the deepest phase seen, whether any chain
+    /// member is alive, whether to raise the final one, whether the round is cleared, and which
+    /// member to spawn next (-1 = none) at what level.
+    /// </summary>
+    internal sealed class PhaseStep
+    {
+        public int Seen;
+        public bool AnyAlive;
+        public bool RaiseFinal;
+        public bool Cleared;
+        public int SpawnNext = -1;
+        public int SpawnLevel;
+    }
+
+    /// <summary>
     /// Pure logic for the multi-boss dungeon run: the effective phase chain and the
     /// round-rule state machine. Unity-free so the rules are unit-testable.
     /// </summary>

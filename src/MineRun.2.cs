@@ -3,15 +3,6 @@ using UnityEngine;
 
 namespace MinePortal
 {
-    internal enum Stage
-    {
-        Generating,
-        Ready,
-        Closing,
-        Resetting,
-        Failed
-    }
-
     internal sealed class MineRun
     {
         /// <summary>

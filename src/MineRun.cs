@@ -3,6 +3,15 @@ using UnityEngine;
 
 namespace MinePortal;
 
+internal enum Stage
+{
+    Generating,
+    Ready,
+    Closing,
+    Resetting,
+    Failed
+}
+
 /// <summary>Активное испытание одного вида: его место, его попытка и прочее состояние.</summary>
 internal sealed class MineRun
 {

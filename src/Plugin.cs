@@ -252,6 +252,21 @@ public sealed class Plugin : BaseUnityPlugin
         }
         Mines.Tick();
     }
+
+    /// <summary>Draws the trial window with the engine's immediate GUI, on every non-server instance.</summary>
+    private void OnGUI()
+    {
+        if (Application.isBatchMode)
+            return;
+        try
+        {
+            TrialWindow.OnGUI();
+        }
+        catch (Exception e)
+        {
+            Log.LogError("Окно испытаний: OnGUI: " + e);
+        }
+    }
 }
 
 /// <summary>Патчи игры, нужные серверу испытаний.</summary>
