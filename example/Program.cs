@@ -208,6 +208,7 @@ while ((line = Console.ReadLine()) != null)
                 break;
             case "hit":
                 local.Damage(new HitData());
+                Frame();
                 break;
             case "quit":
                 StandInServer.Save();

@@ -14,11 +14,14 @@ internal static class TrialWindow
     private const float Top = 40f;
     private const float ColumnWidth = 320f;
     private const float LineHeight = 24f;
+    /// <summary>The server answers one request a second per connection, so a request still unanswered after this is sent again.</summary>
+    private const float RetrySeconds = 1.5f;
 
     private static ZRpc _server;
     private static TeleportWorld _portal;
     /// <summary>Null until the server's reply comes.</summary>
     private static List<TrialEntry> _entries;
+    private static float _requestedAt;
 
     public static bool IsOpen { get; private set; }
 
@@ -34,6 +37,12 @@ internal static class TrialWindow
         _portal = portal;
         _entries = null;
         IsOpen = true;
+        Request();
+    }
+
+    private static void Request()
+    {
+        _requestedAt = Time.realtimeSinceStartup;
         _server?.Invoke(TrialNet.ListRequest);
     }
 
@@ -47,6 +56,7 @@ internal static class TrialWindow
     public static void Update()
     {
         if (IsOpen && Input.GetKeyDown(KeyCode.Escape)) Close();
+        else if (IsOpen && _entries == null && Time.realtimeSinceStartup - _requestedAt >= RetrySeconds) Request();
     }
 
     /// <summary>One row per trial: the base and its plus version side by side, each with its details.</summary>

@@ -13,6 +13,7 @@ using UnityEngine;
 public static class StandInServer
 {
     public const string WorldName = "MineWorld";
+    private const double NewWorldTime = 1800;
     private static string _path;
 
     /// <summary>The game's own objects that the engine updates every frame.</summary>
@@ -29,7 +30,8 @@ public static class StandInServer
         var saved = File.Exists(_path) ? JsonSerializer.Deserialize<SavedWorld>(File.ReadAllText(_path), Json) : null;
         new ZDOMan(System.Random.Shared.NextInt64(1, long.MaxValue));
         new ZRoutedRpc().Register<string>("SetGlobalKey", zones.RPC_SetGlobalKey);
-        var net = new ZNet(true, WorldName, saved?.Time ?? 0);
+        // A new world starts on the morning of its first day, not at time 0.
+        var net = new ZNet(true, WorldName, saved?.Time ?? NewWorldTime);
         ZNet.instance = net;
         Scene = new GameObject("_GameMain", net, zones, new Game());
         if (saved == null)
