@@ -118,7 +118,8 @@ public class Game : MonoBehaviour
 {
     public static Game instance;
     private const float ConnectSeconds = 5f;
-    private float m_nextConnect;
+    /// <summary>The first pass comes one interval after the world starts.</summary>
+    private float m_nextConnect = ConnectSeconds;
 
     public Game() => instance = this;
 

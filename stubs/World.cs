@@ -1,7 +1,7 @@
 // Stand-in for the game's world: zones of 64 m (Vector2s), a plain biome and height function
 // (WorldGenerator), and ZoneSystem with its locations, registered location instances, generated
 // zones, global keys, SpawnZone (a zone's ground cover and the registered location's contents)
-// and the zones built around players; plus the asset side the mod reads (SoftReference, Location,
+// and the zones built around players (a zone's heightmap takes one call, the zone is built on the next); plus the asset side the mod reads (SoftReference, Location,
 // DungeonGenerator, DungeonDB, Room).
 using System;
 using System.Collections.Generic;
@@ -172,6 +172,8 @@ public class ZoneSystem : MonoBehaviour
     public Dictionary<int, List<LocationInstance>> m_locationGroupCache = new();
     public Dictionary<int, List<LocationInstance>> m_locationMaxGroupCache = new();
     private HashSet<Vector2s> m_generatedZones = new();
+    /// <summary>Zones whose heightmap is being made: they are built on the next call.</summary>
+    private readonly HashSet<Vector2s> m_loadingZones = new();
     private SimulationDistance m_simulationDistance = new(2);
     internal readonly HashSet<string> m_globalKeys = new();
 
@@ -223,7 +225,10 @@ public class ZoneSystem : MonoBehaviour
     private bool SpawnZone(Vector2s zone, SpawnMode mode, out GameObject root)
     {
         root = null;
-        if (!m_generatedZones.Add(zone)) return true;
+        if (m_generatedZones.Contains(zone)) return true;
+        if (m_loadingZones.Add(zone)) return false;
+        m_loadingZones.Remove(zone);
+        m_generatedZones.Add(zone);
         root = new GameObject($"Zone {zone}");
         var zonePos = GetZonePos(zone);
         var rng = new System.Random(zone.x * 7919 + zone.y * 104729);
