@@ -283,7 +283,9 @@ public class JobTests
     [Fact]
     public void Pairing_TheGamePairsEqualNamesButNotKeyPortals()
     {
+        // Built between two of the mod's scans, just before the game's pass: only the prefix claims them in time.
         var output = new Host().Run(@"player Ann 60 40 60
+            wait 4.5
             portal Ann дом
             portal Ann яглут
             move Ann 100 40 60
