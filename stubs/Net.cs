@@ -28,13 +28,11 @@ public sealed class ZPackage
     }
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(long data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
     public void Write(byte[] data) { m_writer.Write(data.Length); m_writer.Write(data); }
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
@@ -46,7 +44,6 @@ public sealed class ZPackage
         switch (p)
         {
             case int i: Write(i); break;
-            case long l: Write(l); break;
             case bool b: Write(b); break;
             case string s: Write(s); break;
             case ZPackage z: Write(z); break;
@@ -55,7 +52,7 @@ public sealed class ZPackage
     }
 
     internal object ReadObject(Type t)
-        => t == typeof(int) ? ReadInt() : t == typeof(long) ? ReadLong() : t == typeof(bool) ? ReadBool()
+        => t == typeof(int) ? ReadInt() : t == typeof(bool) ? ReadBool()
             : t == typeof(string) ? ReadString() : t == typeof(ZPackage) ? ReadPackage()
             : throw new ArgumentException("ZPackage: не читается " + t);
 }
@@ -133,12 +130,6 @@ public sealed class ZRoutedRpc
     {
         m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, (T)args[0]);
         m_types[name.GetStableHashCode()] = new[] { typeof(T) };
-    }
-
-    public void Register<T1, T2>(string name, Action<long, T1, T2> f)
-    {
-        m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, (T1)args[0], (T2)args[1]);
-        m_types[name.GetStableHashCode()] = new[] { typeof(T1), typeof(T2) };
     }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)

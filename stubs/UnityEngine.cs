@@ -219,7 +219,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None, E, Escape, LeftShift, Return, Tab }
+    public enum KeyCode { None, Escape }
 
     /// <summary>Keys pressed by the host for the next frame.</summary>
     public static class Input

@@ -1,8 +1,8 @@
 // Stand-in for the game's world: zones of 64 m (Vector2s), a plain biome and height function
 // (WorldGenerator), and ZoneSystem with its locations, registered location instances, generated
-// zones, global keys, SpawnZone (a zone's ground cover and the registered location's contents)
-// and the zones built around players (a zone's heightmap takes one call, the zone is built on the next); plus the asset side the mod reads (SoftReference, Location,
-// DungeonGenerator, DungeonDB, Room).
+// zones, global keys, SpawnZone (a zone's heightmap takes one call, then the zone is built: its
+// ground cover and the registered location's contents) and the zones built around players; plus
+// the asset side the mod reads (SoftReference, Location, DungeonGenerator, DungeonDB, Room).
 using System;
 using System.Collections.Generic;
 using System.IO;
