@@ -220,6 +220,4 @@ public class ZNet : MonoBehaviour
     }
 
     public void Connect(ZNetPeer peer) => OnNewConnection(peer);
-
-    public void Disconnect(ZNetPeer peer) => m_peers.Remove(peer);
 }

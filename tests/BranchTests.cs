@@ -51,6 +51,12 @@ public class BranchTests
             host.Run("wait 22"));
         host.Set("Pool", "TombstoneRescuePoint", "0,40,0");
         Assert.Contains("Надгробие Ann перенесено из несгенерированной зоны (47, 47)", host.Run("wait 22"));
+
+        // A place whose run collapsed while Bob stood in its block: at the restart it is swept, and the tombstone goes to the point.
+        host = new Host(true, ("Pool", "TombstoneRescuePoint", "0,40,0"));
+        var output2 = host.Run("player Ann 60 40 60\nwait 2\nportal Ann яглут\nwait 3\nenter Ann\nwait 2\ndie Ann\nplayer Bob 1750 47 -9664\nwait 2");
+        host.Run($"player Bob 1750 47 -9664\ndestroy {Host.Id(output2, "портал «яглут» (\\S+) в")}\nwait 2");
+        Assert.Contains("Надгробие Ann перенесено из места испытания (25, -151)", host.Run("wait 22"));
     }
 
     [Fact]
