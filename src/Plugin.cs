@@ -253,7 +253,7 @@ public sealed class Plugin : BaseUnityPlugin
         Mines.Tick();
     }
 
-    /// <summary>Draws the trial window with the engine's immediate GUI, on every non-server instance.</summary>
+    /// <summary>Draws the trial window with the engine's immediate GUI; a dedicated server (batch mode) has none.</summary>
     private void OnGUI()
     {
         if (Application.isBatchMode)

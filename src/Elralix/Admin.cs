@@ -24,6 +24,7 @@ public static class AdminChannel
     private sealed class Channel
     {
         public string Name;
+        public string[] Verbs;
         public Func<string, string, string, string> Handler;
         public ManualLogSource Log;
     }
@@ -34,7 +35,7 @@ public static class AdminChannel
     /// <summary>handler(line, admin, adminId) returns the reply.</summary>
     public static void Register(string name, string[] verbs, Func<string, string, string, string> handler, ManualLogSource log)
     {
-        Channels[name] = new Channel { Name = name, Handler = handler, Log = log };
+        Channels[name] = new Channel { Name = name, Verbs = verbs, Handler = handler, Log = log };
         // A channel added later is registered on the next Tick.
         _registeredOn = null;
     }
@@ -46,7 +47,10 @@ public static class AdminChannel
         if (rpc == null || rpc == _registeredOn) return;
         _registeredOn = rpc;
         foreach (var channel in Channels.Values)
+        {
             rpc.Register<string>(RpcPrefix + channel.Name, (sender, line) => OnCommand(channel, sender, line));
+            channel.Log.LogInfo($"Канал администратора «{channel.Name}» подключён: {string.Join(", ", channel.Verbs)}.");
+        }
     }
 
     private static void OnCommand(Channel channel, long sender, string line)
