@@ -204,7 +204,7 @@ while ((line = Console.ReadLine()) != null)
                 break;
             case "screen":
                 foreach (var drawn in GUI.LastFrame) Console.WriteLine(drawn);
-                Console.WriteLine($"меню открыто: {(Menu.IsVisible() ? "да" : "нет")}; ввод игрока: {(local.TakeInput() && controller.TakeInput() ? "да" : "нет")}");
+                Console.WriteLine($"меню открыто: {(Menu.IsVisible() ? "да" : "нет")}; ввод игрока: {(local.TakeInput() ? "да" : "нет")}, управления: {(controller.TakeInput() ? "да" : "нет")}");
                 break;
             case "hit":
                 local.Damage(new HitData());

@@ -73,6 +73,7 @@ internal sealed class MineRun
     public float ClearedAt = -1;
     public long ReadyAt;
     public long LastPresence;
+    public float LastPresenceSave;
     public bool InteriorWithoutRooms;
 
     public bool HasPhasePos;

@@ -49,7 +49,6 @@ namespace MinePortal
 
     private static readonly Dictionary<Vector2s, MineRun> Runs = new();
     private static readonly Dictionary<MineType, SlotCheck> SlotCache = new();
-    private static float _lastPresenceSave;
     private static readonly System.Random Rng = new();
     private static readonly List<ClearedRun> RecentClears = new();
     private static readonly Dictionary<int, PrefabKind> Kinds = new();
@@ -254,9 +253,9 @@ namespace MinePortal
       if (run.Inside.Count > 0 || run.Returning.Count > 0)
       {
         run.LastPresence = Now();
-        if (Time.time - _lastPresenceSave > PresenceSaveSeconds)
+        if (Time.time - run.LastPresenceSave > PresenceSaveSeconds)
         {
-          _lastPresenceSave = Time.time;
+          run.LastPresenceSave = Time.time;
           var zdo = ZDOMan.instance.GetZDO(run.Origin);
           if (zdo == null) return;
           zdo.Set(LastPresenceKey, run.LastPresence);

@@ -257,6 +257,7 @@ namespace UnityEngine
         {
             LastFrame = _drawing;
             _drawing = new List<string>();
+            _click = null;
         }
     }
 }

@@ -88,24 +88,30 @@ public class JobTests
     [Fact]
     public void ClearAndReward_MembersGetRewardsWithoutRepeatsAndThePlaceIsFreed()
     {
-        var host = new Host(true, ("Yagluth", "RewardPool", "ring_v1, ring_v2, cape"), ("Yagluth", "RewardCount", "2"),
+        var host = new Host(true, ("Yagluth", "RewardPool", "ring_v1, ring_v2, cape, axe"), ("Yagluth", "RewardCount", "2"),
             ("Yagluth", "BonusRewards", "dynamite"));
         var output = host.Run(@"player Ann 60 40 60
+            player Bob 62 40 60
             wait 2
             portal Ann яглут
             wait 3
             enter Ann
+            enter Bob
             wait 2
             kill Ann
             wait 2
             enter Ann
+            wait 2
+            enter Bob
             wait 40");
         Assert.Contains("Ann <- сообщение: Алтарь Яглута: зачищено! Возвращайтесь через портал — награда ждёт.", output);
-        var rewards = Regex.Matches(output, @"\[Event Rewards\] (\S+) -> ").Select(m => m.Groups[1].Value).ToList();
-        Assert.Equal(3, rewards.Count);
-        Assert.Contains("cape", rewards.Take(2));
-        Assert.Equal("dynamite", rewards[2]);
-        Assert.Matches(@"\[Деяния\] trial yagluth ступень 5: victory — Ann \(\d+\)", output);
+        var rewards = Regex.Matches(output, @"\[Event Rewards\] (\S+) -> (\d+)").Select(m => (Item: m.Groups[1].Value, Player: m.Groups[2].Value)).ToList();
+        Assert.Equal(6, rewards.Count);
+        Assert.Equal(new[] { "dynamite", "dynamite" }, new[] { rewards[2].Item, rewards[5].Item });
+        Assert.All(rewards.GroupBy(r => r.Player), member => Assert.Equal(3, member.Count()));
+        // No repeats across members until the pool runs out: Ann's two and Bob's first are the three items.
+        Assert.Equal(3, new[] { rewards[0], rewards[1], rewards[3] }.Select(r => RewardPick.ItemKey(r.Item)).Distinct().Count());
+        Assert.Matches(@"\[Деяния\] trial yagluth ступень 5: victory — Ann \(\d+\), Bob \(\d+\)", output);
         Assert.Contains("место очищено и свободно", output);
         var chronicle = File.ReadAllLines(Path.Combine(host.Config, "elralix.Chronicle", "MineWorld.jsonl"));
         Assert.Contains("\"id\":\"yagluth\"", Assert.Single(chronicle));
@@ -186,10 +192,13 @@ public class JobTests
     [Fact]
     public void Restart_ARunIsRestoredAndGoesOnToItsReward()
     {
-        var host = new Host(true, ("Yagluth", "RewardPool", "cape"));
-        host.Run("player Ann 60 40 60\nwait 2\nportal Ann яглут\nwait 3\nenter Ann\nwait 2\nkill Ann Goblin\nwait 2");
+        var host = new Host(true, ("Yagluth", "RewardPool", "cape"), ("Lifetime", "AbandonMinutes", "3"));
+        // Bob stays inside a second run until the quit, long past AbandonMinutes: its presence mark is kept fresh too.
+        host.Run("player Ann 60 40 60\nplayer Bob 300 40 300\nwait 2\nportal Ann яглут\nportal Bob модер\nwait 3\nenter Ann\nenter Bob\nwait 2\nkill Ann Goblin\nwait 200");
         var output = host.Run("player Ann 60 40 60\nwait 3\nenter Ann\nwait 2\nkill Ann\nwait 2\nenter Ann\nwait 40");
-        Assert.Contains("восстановлено после перезапуска, мобов создано 9, посещено да, зачищено нет", output);
+        Assert.Contains("Алтарь Яглута (25, -151): восстановлено после перезапуска, мобов создано 9, посещено да, зачищено нет", output);
+        Assert.Contains("Логово Модер (-145, -49): восстановлено после перезапуска", output);
+        Assert.DoesNotContain("обрушено", output);
         Assert.Contains("Ann <- сообщение: Алтарь Яглута. Врагов: 3.", output);
         Assert.Contains("[Event Rewards] cape -> ", output);
         Assert.Contains("место очищено и свободно", output);
@@ -252,6 +261,7 @@ public class JobTests
             portal Lea дом
             wait 2
             hover
+            click Закрыть
             use shift
             wait 1
             screen
@@ -269,8 +279,8 @@ public class JobTests
         var window = output.Substring(output.IndexOf("> screen"));
         Assert.Contains("[Испытания]\n  <Поляна Эйктюра>\n  босс ур. 3, без награды, место есть\n  <Поляна Эйктюра+>\n  босс ур. 6, без награды, место есть\n  <Святилище Древнего>", window);
         Assert.True(window.IndexOf("<Логово Массы костей>") < window.IndexOf("<Логово Модер>"));
-        Assert.Contains("меню открыто: да; ввод игрока: нет", window);
-        Assert.Contains("> press Escape\n> screen\nменю открыто: нет; ввод игрока: да", output);
+        Assert.Contains("меню открыто: да; ввод игрока: нет, управления: нет", window);
+        Assert.Contains("> press Escape\n> screen\nменю открыто: нет; ввод игрока: да, управления: да", output);
         Assert.Contains("> hit\nLea: получен удар\n> screen\nменю открыто: нет", output);
         Assert.Contains("Алтарь Яглута (25, -151): портал", output);
 
