@@ -69,6 +69,7 @@ namespace MinePortal
         // UID игроков, бывавших в этой попытке.
         public readonly HashSet<long> Visitors = new HashSet<long>();
         public long LastPresence;
+        public float LastPresenceSave;
         // Точки спавна сгенерированной локации.
         public readonly HashSet<ZDOID> Spawned = new HashSet<ZDOID>();
     }

@@ -30,7 +30,6 @@ namespace MinePortal
 
         /// <summary>Как часто записывать в состояние, что внутри кто-то есть.</summary>
         private const float PresenceSaveSeconds = 60;
-        private static float _lastPresenceSave;
         private static System.Reflection.MethodInfo _spawnZone;
         private static System.Reflection.MethodInfo _isZoneGenerated;
         private static System.Reflection.FieldInfo _objectsBySector;
@@ -123,9 +122,9 @@ namespace MinePortal
             {
                 run.LastPresence = Now();
                 // Время присутствия пишется в ZDO не чаще раза в минуту.
-                if (Time.time - _lastPresenceSave > PresenceSaveSeconds)
+                if (Time.time - run.LastPresenceSave > PresenceSaveSeconds)
                 {
-                    _lastPresenceSave = Time.time;
+                    run.LastPresenceSave = Time.time;
                     var zdo = ZDOMan.instance.GetZDO(run.Origin);
                     if (zdo == null)
                     {
@@ -1718,8 +1717,14 @@ namespace MinePortal
                     {
                         upgraded.Add(PrefabName(zdo.GetPrefab()));
                         // Weak creatures are recreated at the new level, not edited. The new
-                        // object has a new ID, and the old ID disappears from Spawned lookups.
-                        Upgrade(zdo, run.Type.MinLevel.Value);
+                        // object has a new ID, so a tracked creature's old ID is swapped for it
+                        // and saved.
+                        var raised = Upgrade(zdo, run.Type.MinLevel.Value);
+                        if (run.Spawned.Remove(zdo.m_uid))
+                        {
+                            run.Spawned.Add(raised.m_uid);
+                            ZDOMan.instance.GetZDO(run.Origin)?.Set(SpawnedKey, WriteZdoIds(run.Spawned));
+                        }
                     }
                     continue;
                 }

@@ -1745,7 +1745,11 @@ namespace MinePortal
             || BossPhases.KeepsLevel(PrefabName(zdo.GetPrefab()), chain, run.Type.NoStarPrefabs.Value))
           continue;
         upgraded.Add(PrefabName(zdo.GetPrefab()));
-        Upgrade(zdo, run.Type.MinLevel.Value);
+        var raised = Upgrade(zdo, run.Type.MinLevel.Value);
+        // Upgrade gives a new ZDOID, so a tracked creature's old ID is swapped for it and saved.
+        if (!run.Spawned.Remove(zdo.m_uid)) continue;
+        run.Spawned.Add(raised.m_uid);
+        ZDOMan.instance.GetZDO(run.Origin)?.Set(SpawnedKey, WriteZdoIds(run.Spawned));
       }
       if (upgraded.Count > 0)
         Plugin.Log.LogInfo($"{run.Name}: пересозданы со звездой ({upgraded.Count}): {Summary(upgraded)}.");

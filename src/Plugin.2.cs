@@ -112,10 +112,11 @@ namespace MinePortal
             AddPlus("ElderPlus", "elder_plus", "Святилище Древнего+", "древний+", elder);
 
             // Without the game methods Mines relies on, neither Harmony patches nor Update work
-            // happens; Update still runs but Mines.Started stays false.
+            // happens: the component is disabled, so Update no longer runs.
             if (!Mines.Init())
             {
                 Log.LogError("Игра изменилась: не найдены нужные методы ZoneSystem/ZDOMan; мод ничего не делает.");
+                enabled = false;
                 return;
             }
 

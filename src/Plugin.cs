@@ -208,7 +208,7 @@ public sealed class Plugin : BaseUnityPlugin
         // Runs once. Registry.Load and Pool.Reset come before any search. Base types with AshLands
         // or Swamp biomes search first, taking shared places before the rest. Sharing types come
         // last, so their source lists are already filled.
-        if (!_started)
+        if (!_started && Ready)
         {
             _started = true;
             _sweepAt = Time.time + 20f;
@@ -241,16 +241,16 @@ public sealed class Plugin : BaseUnityPlugin
             }
         }
 
-        Mines.ScanKeyPortals();
+        if (Ready) Mines.ScanKeyPortals();
         global::Elralix.Admin.AdminChannel.CheckFile(Guid, "Испытания", TrialsAdmin.Handle);
         // A single pass, 20 s after startup.
-        if (!_swept && Time.time >= _sweepAt)
+        if (Ready && !_swept && Time.time >= _sweepAt)
         {
             _swept = true;
             Mines.SweepOrphans();
             Mines.RescueTombstones();
         }
-        Mines.Tick();
+        if (Ready) Mines.Tick();
     }
 
     /// <summary>Draws the trial window with the engine's immediate GUI; a dedicated server (batch mode) has none.</summary>

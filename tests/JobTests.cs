@@ -192,10 +192,12 @@ public class JobTests
     [Fact]
     public void Restart_ARunIsRestoredAndGoesOnToItsReward()
     {
-        var host = new Host(true, ("Yagluth", "RewardPool", "cape"), ("Lifetime", "AbandonMinutes", "3"));
+        // A boss below MinLevel is recreated with a star and a new ID; the run keeps tracking it.
+        var host = new Host(true, ("Yagluth", "RewardPool", "cape"), ("Yagluth", "BossLevel", "1"), ("Lifetime", "AbandonMinutes", "3"));
         // Bob stays inside a second run until the quit, long past AbandonMinutes: its presence mark is kept fresh too.
         host.Run("player Ann 60 40 60\nplayer Bob 300 40 300\nwait 2\nportal Ann яглут\nportal Bob модер\nwait 3\nenter Ann\nenter Bob\nwait 2\nkill Ann Goblin\nwait 200");
-        var output = host.Run("player Ann 60 40 60\nwait 3\nenter Ann\nwait 2\nkill Ann\nwait 2\nenter Ann\nwait 40");
+        var output = host.Run("player Ann 60 40 60\nwait 3\nenter Ann\nwait 2\nkill Ann GoblinBrute\nwait 3\nkill Ann\nwait 2\nenter Ann\nwait 40");
+        Assert.Matches(@"GoblinKing ×1[\s\S]*зачищено!", output);
         Assert.Contains("Алтарь Яглута (25, -151): восстановлено после перезапуска, мобов создано 9, посещено да, зачищено нет", output);
         Assert.Contains("Логово Модер (-145, -49): восстановлено после перезапуска", output);
         Assert.DoesNotContain("обрушено", output);
