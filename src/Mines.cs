@@ -1009,21 +1009,21 @@ namespace MinePortal
               : Quaternion.identity;
             if (size > 32) reader.ReadBytes(size - 32);
             if (size > 16 && size < 32) reader.ReadBytes(size - 16);
-            var data2 = DungeonDB.instance.GetRoom(hash);
+            var dbRoom = DungeonDB.instance.GetRoom(hash);
             var name = "?";
-            if (data2 != null)
+            if (dbRoom != null)
             {
-              data2.m_prefab.Load();
+              dbRoom.m_prefab.Load();
               try
               {
-                var room = data2.RoomInPrefab;
+                var room = dbRoom.RoomInPrefab;
                 name = room == null
-                  ? data2.m_prefab.name
-                  : $"{data2.m_prefab.name} size {room.m_size} {(room.m_entrance ? "entrance " : "")}{(room.m_endCap ? "endcap " : "")}{(room.m_divider ? "divider" : "")}";
+                  ? dbRoom.m_prefab.name
+                  : $"{dbRoom.m_prefab.name} size {room.m_size} {(room.m_entrance ? "entrance " : "")}{(room.m_endCap ? "endcap " : "")}{(room.m_divider ? "divider" : "")}";
               }
               finally
               {
-                data2.m_prefab.Release();
+                dbRoom.m_prefab.Release();
               }
             }
             Plugin.Log.LogInfo($"{run.Name}: комната {i}: {name} в {Round(pos)} (от входа {pos - zdo.GetPosition()}), поворот {rot.eulerAngles.y:0}°.");
