@@ -618,7 +618,7 @@ namespace MinePortal
       {
         for (var dy = -1; dy <= 1; dy++)
         {
-          var zone = new Vector2s((short)(slot.x + dx), (short)(slot.y + dy));
+          var zone = new Vector2s(slot.x + dx, slot.y + dy);
           if (!IsZoneGenerated(zone)) continue;
           foreach (var zdo in ZoneObjects(zone).Where(z => !IsPlayer(z.GetPrefab())))
           {

@@ -129,7 +129,7 @@ internal static class Pool
         for (int dx = -r; dx <= r; dx++)
         {
             for (int dz = -r; dz <= r; dz++)
-                yield return new Vector2s((short)(slot.x + dx), (short)(slot.y + dz));
+                yield return new Vector2s(slot.x + dx, slot.y + dz);
         }
     }
 }
