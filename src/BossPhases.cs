@@ -25,7 +25,7 @@ namespace MinePortal
     internal static class BossPhases
     {
         /// <summary>
-        /// The round's boss chain: the first boss, then its successors (<c>CsvPhases</c>)
+        /// The round's boss chain: the first boss, then its successors (<paramref name="successors"/>)
         /// in order, de-duplicated. Empty or unset for a single-boss round.
         /// </summary>
         public static string[] Parse(string boss, string successors)

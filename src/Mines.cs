@@ -1178,9 +1178,9 @@ namespace MinePortal
     {
       var inner = run.Inner.IsNone() ? null : ZDOMan.instance.GetZDO(run.Inner);
       var health = inner != null ? inner.GetFloat(ZDOVars.s_health, -1f) : SturdyHealth;
-      // Health is topped back up below 5 000 000. Exactly zero is left alone; a missing value
-      // reads −1 and is restored.
-      if (inner != null && health != 0f && health < 5000000f) inner.Set(ZDOVars.s_health, SturdyHealth);
+      // Health is topped back up below half of SturdyHealth. Exactly zero is left alone; a missing
+      // value reads −1 and is restored.
+      if (inner != null && health != 0f && health < SturdyHealth / 2f) inner.Set(ZDOVars.s_health, SturdyHealth);
     }
 
     private static System.Reflection.FieldInfo EwpSkip
