@@ -204,11 +204,17 @@ public sealed class Plugin : BaseUnityPlugin
         if (Time.time < _nextTick)
             return;
         _nextTick = Time.time + 1f;
+        // Without Mines.Init only the command file is served; TrialsAdmin answers that the mod is not running.
+        if (!Ready)
+        {
+            global::Elralix.Admin.AdminChannel.CheckFile(Guid, "Испытания", TrialsAdmin.Handle);
+            return;
+        }
 
         // Runs once. Registry.Load and Pool.Reset come before any search. Base types with AshLands
         // or Swamp biomes search first, taking shared places before the rest. Sharing types come
         // last, so their source lists are already filled.
-        if (!_started && Ready)
+        if (!_started)
         {
             _started = true;
             _sweepAt = Time.time + 20f;
@@ -241,16 +247,16 @@ public sealed class Plugin : BaseUnityPlugin
             }
         }
 
-        if (Ready) Mines.ScanKeyPortals();
+        Mines.ScanKeyPortals();
         global::Elralix.Admin.AdminChannel.CheckFile(Guid, "Испытания", TrialsAdmin.Handle);
         // A single pass, 20 s after startup.
-        if (Ready && !_swept && Time.time >= _sweepAt)
+        if (!_swept && Time.time >= _sweepAt)
         {
             _swept = true;
             Mines.SweepOrphans();
             Mines.RescueTombstones();
         }
-        if (Ready) Mines.Tick();
+        Mines.Tick();
     }
 
     /// <summary>Draws the trial window with the engine's immediate GUI; a dedicated server (batch mode) has none.</summary>
